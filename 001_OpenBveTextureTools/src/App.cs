@@ -1,0 +1,4 @@
+namespace OpenBveTextureTools;
+
+public partial class App : System.Windows.Application {
+}

@@ -1,0 +1,4 @@
+namespace OpenBveTextureTools.Core {
+    /// <summary>Progress reported while enumerating and reading texture dimensions.</summary>
+    public sealed record ScanProgress(int ProcessedTextures);
+}
