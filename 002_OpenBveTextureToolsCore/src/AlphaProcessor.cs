@@ -40,14 +40,17 @@ namespace OpenBveTextureTools.Core {
         /// <summary>Corrects invalid alpha values and saves a caller-supplied PNG image.</summary>
         internal static string Fix(string fileName, byte threshold, Action<SKBitmap, Stream> writePng) {
             using var image = Decode(fileName);
+            // The alpha byte is written in place: SetPixel goes through premultiplied colour and
+            // would clear the colour of every pixel whose alpha becomes 0.
+            var pixels = image.GetPixelSpan();
 
             for (int y = 0; y < image.Height; y++) {
                 for (int x = 0; x < image.Width; x++) {
-                    var colour = image.GetPixel(x, y);
+                    int alpha = y * image.RowBytes + x * 4 + 3;
                     // Every pixel is rewritten, not only invalid ones. With the default threshold
                     // of 16, alpha 15 becomes 0 and alpha 16 becomes 255; a threshold of 0 makes
                     // every pixel solid.
-                    image.SetPixel(x, y, colour.WithAlpha(colour.Alpha < threshold ? (byte)0 : (byte)255));
+                    pixels[alpha] = pixels[alpha] < threshold ? (byte)0 : (byte)255;
                 }
             }
 
