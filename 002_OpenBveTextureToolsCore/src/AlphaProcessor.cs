@@ -46,11 +46,11 @@ namespace OpenBveTextureTools.Core {
 
             for (int y = 0; y < image.Height; y++) {
                 for (int x = 0; x < image.Width; x++) {
-                    int alpha = y * image.RowBytes + x * 4 + 3;
+                    int alphaOffset = y * image.RowBytes + x * 4 + 3;
                     // Every pixel is rewritten, not only invalid ones. With the default threshold
                     // of 16, alpha 15 becomes 0 and alpha 16 becomes 255; a threshold of 0 makes
                     // every pixel solid.
-                    pixels[alpha] = pixels[alpha] < threshold ? (byte)0 : (byte)255;
+                    pixels[alphaOffset] = pixels[alphaOffset] < threshold ? (byte)0 : (byte)255;
                 }
             }
 
