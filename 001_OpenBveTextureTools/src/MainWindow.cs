@@ -120,8 +120,11 @@ public partial class MainWindow : System.Windows.Window {
 	/// </summary>
 	private static System.Windows.Media.Imaging.BitmapImage LoadPreviewImage(string fileName) {
 		// Reads only the header of the first frame to learn its size, without caching the pixels.
+		// The decoder reads from this stream, which is closed when the method returns, so the
+		// file is not left locked.
+		using System.IO.FileStream stream = System.IO.File.OpenRead(fileName);
 		System.Windows.Media.Imaging.BitmapFrame first = System.Windows.Media.Imaging.BitmapDecoder.Create(
-			new System.Uri(fileName),
+			stream,
 			System.Windows.Media.Imaging.BitmapCreateOptions.IgnoreColorProfile,
 			System.Windows.Media.Imaging.BitmapCacheOption.None
 		).Frames[0];
