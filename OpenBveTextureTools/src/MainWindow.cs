@@ -326,7 +326,7 @@ public partial class MainWindow : System.Windows.Window {
 						try {
 							// Writes a new file next to the original and returns its path; the
 							// original entry is kept in the list.
-							string newFileName = OpenBveTextureTools.Core.AlphaProcessor.Fix(item.FileName, 16);
+							string newFileName = OpenBveTextureTools.Core.AlphaProcessor.Fix(item.FileName, OpenBveTextureTools.Core.AlphaProcessor.FixThreshold);
 							(int width, int height) = OpenBveTextureTools.Core.AlphaProcessor.GetDimensions(newFileName);
 							fixedTextures.Add((item.FileName, item.Folder, newFileName, width, height, null));
 						} catch (Exception ex) {
