@@ -31,7 +31,7 @@ public partial class MainWindow : System.Windows.Window {
 		this._previewTimer = new System.Windows.Threading.DispatcherTimer {
 			Interval = System.TimeSpan.FromSeconds(2d)
 		};
-		this._previewTimer.Tick += new System.EventHandler(this.PreviewTimer_Tick);
+		this._previewTimer.Tick += this.PreviewTimer_Tick;
 		// Closing only requests cancellation; the scan's own handlers stop touching the list once
 		// the token is set.
 		this.Closing += delegate {
