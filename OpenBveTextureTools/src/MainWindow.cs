@@ -148,10 +148,10 @@ public partial class MainWindow : System.Windows.Window {
 	}
 
 	private async void BrowseButton_Click(object sender, System.Windows.RoutedEventArgs e) {
-		OpenFolderDialog fbd = new OpenFolderDialog();
-		if (fbd.ShowDialog() == true) {
-			this.FolderTextBox.Text = fbd.FolderName;
-			await this.StartScanAsync(fbd.FolderName);
+		OpenFolderDialog dialog = new OpenFolderDialog();
+		if (dialog.ShowDialog() == true) {
+			this.FolderTextBox.Text = dialog.FolderName;
+			await this.StartScanAsync(dialog.FolderName);
 		}
 	}
 
